@@ -388,7 +388,7 @@ namespace CBTBrivaria
                     Log("Menjalankan setup database pertama kali...");
                     // The whole command is quoted separately from the script and its argument so
                     // paths containing spaces reach the batch file intact.
-                    RunHidden("cmd.exe", "/c \"" + setupScript + "\" \"" + appDir + "\"", appDir);
+                    RunHidden("cmd.exe", "/c \"\"" + setupScript + "\" \"" + appDir + "\"\"", appDir);
                     // RunHidden returns at once, so this fixed 4 second wait is the only thing
                     // keeping StartMysql and StartApache from racing the setup script.
                     System.Threading.Thread.Sleep(4000);
@@ -503,9 +503,9 @@ namespace CBTBrivaria
                 // meanwhile.
                 pDump.WaitForExit();
 
-                // The exit code is not checked; an existing non-empty file counts as success. A
-                // failed dump that leaves an empty or missing file is reported as an error.
-                if (File.Exists(backupFile) && new FileInfo(backupFile).Length > 0)
+                // Success needs exit code 0 and a non-empty file: a failed dump may already have
+                // written its header to the file.
+                if (pDump.ExitCode == 0 && File.Exists(backupFile) && new FileInfo(backupFile).Length > 0)
                 {
                     // Integer division rounds down, so a 1500-byte dump is logged as 1 KB and
                     // anything under 1024 bytes as 0 KB.
