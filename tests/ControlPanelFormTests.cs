@@ -36,7 +36,7 @@ namespace CBTBrivaria.Tests
             StopServers();
             Open();
             Assert.True(WaitFor(BothActive, 20));
-            Assert.True(PortOpen(8181) && PortOpen(3307));
+            Assert.True(BothAnswer());
             Assert.Contains("Layanan otomatis berjalan di background.", LogText());
             Assert.DoesNotContain("[ERR]", LogText());
         }
@@ -69,7 +69,7 @@ namespace CBTBrivaria.Tests
             StopServers();
             Click("btnStart");
             Assert.True(WaitFor(BothActive, 20));
-            Assert.True(PortOpen(8181) && PortOpen(3307));
+            Assert.True(BothAnswer());
         }
 
         [Fact]
@@ -116,7 +116,7 @@ namespace CBTBrivaria.Tests
             OpenWithServersUp();
             int[] before = Pids("mysqld");
             Click("btnRestart");
-            Assert.True(WaitFor(() => PortOpen(8181) && PortOpen(3307), 20));
+            Assert.True(WaitFor(BothAnswer, 20));
             Assert.NotEmpty(Pids("mysqld"));
             Assert.Empty(Pids("mysqld").Intersect(before));
         }
@@ -137,7 +137,7 @@ namespace CBTBrivaria.Tests
             StopServers();
             Click("btnBrowser");
             Assert.Contains("Membuka browser ke http://localhost:8181/cbt-shimav4/ ...", LogText());
-            Assert.True(WaitFor(() => PortOpen(8181) && PortOpen(3307), 20));
+            Assert.True(WaitFor(BothAnswer, 20));
         }
 
         [Fact]
@@ -185,7 +185,7 @@ namespace CBTBrivaria.Tests
             OpenWithServersUp();
             form.Close();
             WaitFor(() => false, 1);
-            Assert.True(PortOpen(8181) && PortOpen(3307));
+            Assert.True(BothAnswer());
         }
 
         void Open()
@@ -197,7 +197,7 @@ namespace CBTBrivaria.Tests
         void OpenWithServersUp()
         {
             Open();
-            Assert.True(WaitFor(() => PortOpen(8181) && PortOpen(3307), 60), "servers did not start:\n" + LogText());
+            Assert.True(WaitFor(BothAnswer, 60), "servers did not start:\n" + LogText());
         }
 
         T Field<T>(string name)
@@ -248,6 +248,8 @@ namespace CBTBrivaria.Tests
                 catch (IOException) { return false; }
             }).OrderBy(id => id).ToArray();
         }
+
+        static bool BothAnswer() { return PortOpen(8181) && PortOpen(3307); }
 
         static bool PortOpen(int port)
         {
