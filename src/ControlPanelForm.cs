@@ -253,7 +253,7 @@ namespace CBTBrivaria
             btnRestart.Click += delegate { 
                 Log("Me-restart layanan...");
                 StopAll();
-                System.Threading.Thread.Sleep(800);
+                Thread.Sleep(800);
                 StartMysql();
                 StartApache();
                 UpdateStatus();
@@ -266,7 +266,7 @@ namespace CBTBrivaria
                     Log("Memulai server terlebih dahulu...");
                     StartMysql();
                     StartApache();
-                    System.Threading.Thread.Sleep(1200);
+                    Thread.Sleep(1200);
                     UpdateStatus();
                 }
                 Log("Membuka browser ke " + APP_URL + " ...");
@@ -391,7 +391,7 @@ namespace CBTBrivaria
                     RunHidden("cmd.exe", "/c \"\"" + setupScript + "\" \"" + appDir + "\"\"", appDir);
                     // RunHidden returns at once, so this fixed 4 second wait is the only thing
                     // keeping StartMysql and StartApache from racing the setup script.
-                    System.Threading.Thread.Sleep(4000);
+                    Thread.Sleep(4000);
                 }
             }
         }
@@ -412,7 +412,7 @@ namespace CBTBrivaria
                 RunHidden(mysqlExe, "--initialize-insecure --basedir=\"" + Path.Combine(appDir, "bin", "mysql") + "\" --datadir=\"" + dataDir + "\" --console", Path.Combine(appDir, "bin", "mysql"));
                 // Fixed pause so initialization can finish writing the data directory before the
                 // real server starts on it; RunHidden does not wait for the process.
-                System.Threading.Thread.Sleep(2000);
+                Thread.Sleep(2000);
             }
             RunHidden(mysqlExe, "--defaults-file=\"" + mysqlConf + "\" --standalone --console", Path.Combine(appDir, "bin", "mysql"));
         }
