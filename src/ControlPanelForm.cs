@@ -470,8 +470,7 @@ namespace CBTBrivaria
 
         private void DoBackup()
         {
-            bool dbOpen = IsPortOpen(DB_PORT);
-            if (!dbOpen)
+            if (!IsPortOpen(DB_PORT))
             {
                 MessageBox.Show("MySQL belum berjalan. Silakan klik 'Start' terlebih dahulu.", "Peringatan", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
