@@ -208,7 +208,7 @@ namespace CBTBrivaria
             btnBackup = CreateButton("💾 Backup Database", 0, 38, 190, 30, Color.FromArgb(108, 117, 125), Color.White);
             
             lblUrl = new Label();
-            lblUrl.Text = "URL: http://localhost:" + APP_PORT + "/cbt-shimav4/";
+            lblUrl.Text = "URL: " + APP_URL;
             lblUrl.Font = new Font("Segoe UI", 8.5f, FontStyle.Italic);
             lblUrl.ForeColor = Color.DimGray;
             lblUrl.Location = new Point(200, 44);
